@@ -1,0 +1,56 @@
+namespace sendActionablemessages.Model
+{
+    /// <summary>
+    /// Holds the configuration sections for the mail connector, the token endpoint, default headers
+    /// and additional options.
+    /// </summary>
+    public class ConfigurationModel
+    {
+        public OAMConnector OamConnector { get; set; }
+        public RVW Rvw  { get; set; }
+        public header Header { get; set; }
+        public additionalInfo AdditionalInfo { get; set; }
+    }
+    public class RVW
+    {
+       
+        /// <summary>
+        /// Must parse as an absolute URI, because getToken passes it to new Uri.
+        /// </summary>
+        public string BaseAddress { get; set; }        
+        
+        /// <summary>
+        /// When this is null or empty, getToken returns null without sending a request.
+        /// </summary>
+        public string TokenEndpoint { get; set; }
+       
+        /// <summary>
+        /// Only client_credentials, in any letter case, produces a form body in getToken.
+        /// </summary>
+        public string Grant_type { get; set; }
+       
+        public string Client_id { get; set; }
+        public string ClientSecret { get; set; }
+
+        public string BearerTokenType { get; set; }
+
+        public string Scope { get; set; }
+
+        public string connectionString { get; set; }
+
+        public string apiurl { get; set; }
+    }
+    public class header
+    {
+        public string ouid { get; set; }
+        public string role { get; set; }
+        public string langid { get;set; }
+    }
+    public class additionalInfo
+    {
+        public string upeEnabled { get; set; }
+        public string apiEnabled { get; set; }
+        public string filePath { get; set; }
+        public string logfilePath { get; set; }
+    }
+}
