@@ -115,7 +115,7 @@ namespace ActionableTest.Controllers
                         ["status"] = "success",
                         ["message"] = "Data Submitted Successfully"
                     });
-                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage);
+                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage.ToString());
                     Response.Headers.Add("CARD-UPDATE-IN-BODY", "true");
                     var refreshCardMarkup = new { @context = "http://schema.org/extensions", @type = "MessageCard", hideOriginalBody = "true", text = responseMessage };
                     return StatusCode(Convert.ToInt32(HttpStatusCode.OK), JObject.FromObject(refreshCardMarkup));
@@ -132,7 +132,7 @@ namespace ActionableTest.Controllers
                         ["status"] = "success",
                         ["message"] = "Data Submitted Successfully"
                     });
-                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage);
+                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage.ToString());
                     Response.Headers.Add("CARD-UPDATE-IN-BODY", "true");
                     var refreshCardMarkup = new { @context = "http://schema.org/extensions", @type = "MessageCard", hideOriginalBody = "true", text = responseMessage };
                     return StatusCode(Convert.ToInt32(HttpStatusCode.OK), JObject.FromObject(refreshCardMarkup));
@@ -148,7 +148,7 @@ namespace ActionableTest.Controllers
                         ["status"] = "success",
                         ["message"] = "Data Submitted Successfully"
                     });
-                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage);
+                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage.ToString());
                     Response.Headers.Add("CARD-UPDATE-IN-BODY", "true");
                     var refreshCardMarkup = new { @context = "http://schema.org/extensions", @type = "MessageCard", hideOriginalBody = "true", text = responseMessage };
                     return StatusCode(Convert.ToInt32(HttpStatusCode.OK), JObject.FromObject(refreshCardMarkup));
@@ -164,7 +164,7 @@ namespace ActionableTest.Controllers
                         ["status"] = "success",
                         ["message"] = "Data Submitted Successfully"
                     });
-                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage);
+                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage.ToString());
                     Response.Headers.Add("CARD-UPDATE-IN-BODY", "true");
                     var refreshCardMarkup = new { @context = "http://schema.org/extensions", @type = "MessageCard", hideOriginalBody = "true", text = responseMessage };
                     return StatusCode(Convert.ToInt32(HttpStatusCode.OK), JObject.FromObject(refreshCardMarkup));
@@ -180,7 +180,7 @@ namespace ActionableTest.Controllers
                         ["status"] = "success",
                         ["message"] = "Data Submitted Successfully"
                     });
-                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage);
+                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage.ToString());
                     Response.Headers.Add("CARD-UPDATE-IN-BODY", "true");
                     var refreshCardMarkup = new { @context = "http://schema.org/extensions", @type = "MessageCard", hideOriginalBody = "true", text = responseMessage };
                     return StatusCode(Convert.ToInt32(HttpStatusCode.OK), JObject.FromObject(refreshCardMarkup));
@@ -194,7 +194,7 @@ namespace ActionableTest.Controllers
                         ["status"] = "success",
                         ["message"] = "Data Submitted Successfully"
                     });
-                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage);
+                    Response.Headers.Add("CARD-ACTION-STATUS", responseMessage.ToString());
                 }
 
                 return StatusCode(Convert.ToInt32(HttpStatusCode.OK), res);
