@@ -28,6 +28,8 @@ def form(content_type, body):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive: HttpClient reuses its connections
+
     def body(self):
         if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
             chunks = []

@@ -21,16 +21,29 @@ namespace Backend.Tests
         public static readonly string Root = FindRoot(AppContext.BaseDirectory);
         public readonly string Outbox = Directory.CreateTempSubdirectory("outbox").FullName;
         public readonly int ServicesPort = FreePort();
+        public readonly int SqlPort = FreePort();
         private readonly List<Process> _processes = new List<Process>();
 
         public StandIns()
         {
             Start("stubs/services.py", ServicesPort, Outbox);
+            Start("stubs/sqlserver.py", SqlPort, Path.Combine(Outbox, "..", Path.GetFileName(Outbox) + ".db"),
+                "src/sendActionablemessages/Database/schema.sql", "stubs/seed.sql");
         }
+
+        public string ConnectionString => $"Server=127.0.0.1,{SqlPort};Database=cards;User Id=sa;Password=stand-in;Encrypt=False";
 
         public WebApplicationFactory<TProgram> Program<TProgram>(params (string Key, string Value)[] settings) where TProgram : class
         {
-            var values = new Dictionary<string, string> { ["Rvw:BaseAddress"] = $"http://127.0.0.1:{ServicesPort}/" };
+            var values = new Dictionary<string, string>
+            {
+                ["Rvw:BaseAddress"] = $"http://127.0.0.1:{ServicesPort}/",
+                ["Rvw:connectionString"] = ConnectionString,
+                ["OamConnector:loginUrl"] = $"http://127.0.0.1:{ServicesPort}",
+                ["OamConnector:graphUrl"] = $"http://127.0.0.1:{ServicesPort}/v1.0",
+                ["AdditionalInfo:filePath"] = Path.Combine(Root, "src", "sendActionablemessages", "Cards"),
+                ["AdditionalInfo:logfilePath"] = Path.Combine(Outbox, "logs"),
+            };
             foreach (var (key, value) in settings) values[key] = value;
             return new WebApplicationFactory<TProgram>().WithWebHostBuilder(builder =>
                 builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(values)));

@@ -11,6 +11,26 @@ namespace sendActionablemessages.Model
         public header Header { get; set; }
         public additionalInfo AdditionalInfo { get; set; }
     }
+    public class OAMConnector
+    {
+        public string OriginatorId { get; set; }
+        public string Grant_type { get; set; }
+        public string clientId { get; set; }
+        public string clientSecret { get; set; }
+        public string tenant { get; set; }
+        public string userName { get; set; }
+        public string password { get; set; }
+
+        /// <summary>
+        /// The sign-in service that getmailToken asks for the Graph token.
+        /// </summary>
+        public string loginUrl { get; set; }
+
+        /// <summary>
+        /// Microsoft Graph's address with its version, to which the cards are mailed.
+        /// </summary>
+        public string graphUrl { get; set; }
+    }
     public class RVW
     {
        
