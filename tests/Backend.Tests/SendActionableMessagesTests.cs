@@ -19,9 +19,10 @@ namespace Backend.Tests
 
         public SendActionableMessagesTests(StandIns standIns) => _standIns = standIns;
 
-        private async Task<(HttpStatusCode Status, string Body)> Command(string mailId, string subject, string guid = null, string additionalInfo = null, string caller = "rvw-client:rvw-secret")
+        private async Task<(HttpStatusCode Status, string Body)> Command(string mailId, string subject, string guid = null, string additionalInfo = null, string caller = "rvw-client:rvw-secret",
+            params (string, string)[] settings)
         {
-            var client = _standIns.Program<sendActionablemessages.Program>().CreateClient();
+            var client = _standIns.Program<sendActionablemessages.Program>(settings).CreateClient();
             var request = new HttpRequestMessage(HttpMethod.Post, "api/sendActionablemessages")
             {
                 Content = new StringContent(JsonConvert.SerializeObject(new { mailId, mailSubject = subject, guid, additionalInfo = additionalInfo == null ? null : JObject.Parse(additionalInfo) }),
@@ -78,6 +79,17 @@ namespace Backend.Tests
         {
             Assert.Equal((HttpStatusCode.OK, Sent), await Command("ben@contoso.test", "time sheet"));
             Assert.Contains("No login user is mapped to your mail id for time sheet", Card("ben@contoso.test", "ben@contoso.test").ToString());
+        }
+
+        [Theory]
+        [InlineData("Client_Credentials", "wrong", HttpStatusCode.OK)]
+        [InlineData("password", "bot-password", HttpStatusCode.OK)]
+        [InlineData("password", "wrong", HttpStatusCode.InternalServerError)]
+        public async Task GetsTheMailTokenByTheConfiguredGrant(string grantType, string password, HttpStatusCode status)
+        {
+            var answer = await Command("ana@contoso.test", "Holiday", settings: new[] { ("OamConnector:Grant_type", grantType), ("OamConnector:password", password) });
+            Assert.Equal(status, answer.Status);
+            Assert.Equal(status == HttpStatusCode.OK ? Sent : "\"Unable to Generate the Access token to send the mail\"", answer.Body);
         }
 
         [Fact]
