@@ -57,6 +57,7 @@ namespace Backend.Tests
             var answer = await Command(mailId, subject, Guid.NewGuid().ToString(), additionalInfo);
 
             Assert.Equal((HttpStatusCode.OK, Sent), answer);
+            // The endpoint ends a string in the button's body, which the outbox file escapes twice: ...endpoint\\\"
             var card = Card(mailId, "coreapiops/v1/" + endpoint + "\\\\\\\"").ToString();
             Assert.Contains("\"originator\": \"7b2f7c8e-3c1d-4a55-9d0e-1f6b2a9c4e10\"", card);
             Assert.Contains("\\\"MessageId\\\":\\\"10~1~EMPLOYEE\\\"", card);

@@ -27,7 +27,7 @@ namespace Backend.Tests
         public StandIns()
         {
             Start("stubs/services.py", ServicesPort, Outbox);
-            Start("stubs/sqlserver.py", SqlPort, Path.Combine(Outbox, "..", Path.GetFileName(Outbox) + ".db"),
+            Start("stubs/sqlserver.py", SqlPort, Outbox + ".db",
                 "src/sendActionablemessages/Database/schema.sql", "stubs/seed.sql");
         }
 
