@@ -37,10 +37,10 @@ namespace ActionableTest.Utilities
                 _httpClient.Timeout = TimeSpan.FromMilliseconds(-1);
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
                 List<KeyValuePair<string, string>> nvc = new List<KeyValuePair<string, string>>();
-                nvc.Add(new KeyValuePair<string, string>("Grant_type", _rvwSettings.Grant_type));
-                nvc.Add(new KeyValuePair<string, string>("Client_id", _rvwSettings.Client_id));
-                nvc.Add(new KeyValuePair<string, string>("Client_secret", _rvwSettings.ClientSecret));
-                nvc.Add(new KeyValuePair<string, string>("Scope", _rvwSettings.Scope));
+                nvc.Add(new KeyValuePair<string, string>("grant_type", _rvwSettings.Grant_type));
+                nvc.Add(new KeyValuePair<string, string>("client_id", _rvwSettings.Client_id));
+                nvc.Add(new KeyValuePair<string, string>("client_secret", _rvwSettings.ClientSecret));
+                nvc.Add(new KeyValuePair<string, string>("scope", _rvwSettings.Scope));
                 FormUrlEncodedContent formContent = null;
                 if (_rvwSettings.Grant_type.ToLower() == "client_credentials")
                 {

@@ -51,10 +51,10 @@ namespace sendActionablemessages.Utilities
                     .Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
 
                 var nvc = new List<KeyValuePair<string, string>>();
-                nvc.Add(new KeyValuePair<string, string>("Grant_type", _rvwSettings.Grant_type));
-                nvc.Add(new KeyValuePair<string, string>("Client_id", _rvwSettings.Client_id));
-                nvc.Add(new KeyValuePair<string, string>("Client_secret", _rvwSettings.ClientSecret));
-                nvc.Add(new KeyValuePair<string, string>("Scope", _rvwSettings.Scope));
+                nvc.Add(new KeyValuePair<string, string>("grant_type", _rvwSettings.Grant_type));
+                nvc.Add(new KeyValuePair<string, string>("client_id", _rvwSettings.Client_id));
+                nvc.Add(new KeyValuePair<string, string>("client_secret", _rvwSettings.ClientSecret));
+                nvc.Add(new KeyValuePair<string, string>("scope", _rvwSettings.Scope));
                 FormUrlEncodedContent formContent = null;
                 // The form body is built only when the grant type is client_credentials, compared
                 // case-insensitively. For any other grant type the post is sent with no content.
