@@ -4,11 +4,12 @@
   token for a client id/secret (and, for the password grant, a user) that services.json names;
 - Microsoft Graph mail: POST /v1.0/users/{user}/sendMail writes each message to the outbox folder;
 - the RVW back end: GET coreapiops/... answered from services.json ("rvw"), 404 when absent;
-  POST/PUT coreapiops/... recorded to the outbox and answered from what was sent.
+  POST/PUT coreapiops/... recorded to the outbox and answered from what was sent (a list for a list);
+  any other path is 404 with a description.
 Every request but the token ones needs a token it issued.
 Usage: python3 stubs/services.py PORT OUTBOX_DIR [DATA_JSON]
 """
-import email, itertools, json, os, secrets, sys, threading, urllib.parse
+import itertools, json, os, secrets, sys, threading, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 port, outbox = int(sys.argv[1]), sys.argv[2]
@@ -19,12 +20,10 @@ tokens, counter, lock = set(), itertools.count(1), threading.Lock()
 
 
 def form(content_type, body):
-    """Fields of a form-urlencoded or multipart/form-data body, with lower-case names."""
-    if content_type.startswith("multipart/"):
-        msg = email.message_from_bytes(b"Content-Type: " + content_type.encode() + b"\r\n\r\n" + body)
-        return {p.get_param("name", header="content-disposition").lower(): p.get_payload(decode=True).decode()
-                for p in msg.get_payload()}
-    return {k.lower(): v for k, v in urllib.parse.parse_qsl(body.decode())}
+    """Fields of a form-urlencoded body, the only form that a token endpoint reads; names are case-sensitive."""
+    if not content_type.startswith("application/x-www-form-urlencoded"):
+        return {}
+    return dict(urllib.parse.parse_qsl(body.decode()))
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -93,8 +92,9 @@ class Handler(BaseHTTPRequestHandler):
             sent = json.loads(body or b"null")
             headers = {k: v for k, v in self.headers.items() if k.lower().startswith("context-")}
             n = self.record("rvw", {"method": self.command, "path": path, "headers": headers, "body": sent})
-            return self.answer(200, {"data": [{"requestNo": str(n), "Message": f"Request {n} received for {path}"}]})
-        self.answer(404, {"error": "not found: " + path})
+            reply = {"requestNo": str(n), "Message": f"Request {n} received for {path}"}
+            return self.answer(200, [reply] if isinstance(sent, list) else {"data": [reply]})
+        self.answer(404, {"description": "not found: " + path})
 
     do_PUT = do_POST
 

@@ -60,6 +60,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public async Task TakesABackEndAnswerThatIsAList()
+        {
+            var response = await Act("10~1~EMPLOYEE", "coreapiops/v1/timesheetbooking/employees/approve/bulk", new[] { new { employeeNo = "E1003" }, new { employeeNo = "E1004" } });
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("Submitted Successfully.", string.Join("", response.Headers.GetValues("CARD-ACTION-STATUS")));
+        }
+
+        [Fact]
+        public async Task AnswersAnErrorWhenTheBackEndAnswersOne()
+        {
+            var response = await Act("10~1~EMPLOYEE", "v1/nosuchservice", new { });
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        }
+
+        [Fact]
         public async Task RefusesATokenForAnotherAudience()
         {
             var response = await Act("10~1~EMPLOYEE", "coreapiops/v1/timesheetbooking/employees/clockin", new { }, "https://elsewhere.test");

@@ -141,7 +141,7 @@ namespace ActionableTest.Controllers
                 {
                     object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
 
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? ($"Order Based Invoice data authorized successfully.");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"Order Based Invoice data authorized successfully.");
 
                     res.data.Add(new JObject()
                     {
@@ -157,7 +157,7 @@ namespace ActionableTest.Controllers
                 {
                     object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
 
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? ($"Invoice Returned successfully");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"Invoice Returned successfully");
 
                     res.data.Add(new JObject()
                     {
@@ -173,7 +173,7 @@ namespace ActionableTest.Controllers
                 {
                     object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
 
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? ($"You will receive another card with requested data!");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"You will receive another card with requested data!");
 
                     res.data.Add(new JObject()
                     {
@@ -224,7 +224,7 @@ namespace ActionableTest.Controllers
                 {
                     var responsePayload = JsonConvert.DeserializeObject<dynamic>(hex.Message);
 
-                    responseMessage = (string)(ExtractAPIElement<string>(responsePayload, "description"));
+                    responseMessage = (string)(ExtractAPIElement<JToken>(responsePayload, "description"));
 
                     Error error = new Error()
                     {
@@ -282,7 +282,8 @@ namespace ActionableTest.Controllers
             if (processData.GetType() == typeof(JArray))
             {
                 JArray processData1 = (JArray)processData;
-                return processData1.First[key].Value<T>();
+                JToken item = processData1.First?[key];
+                return item != null ? item.Value<T>() : default(T);
             }
             else
             {

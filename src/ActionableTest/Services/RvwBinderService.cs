@@ -53,10 +53,10 @@ namespace ActionableTest.Services
                 {
                     return (JObject)rvwResponse;
                 }
-                else if (rvwResponse.GetType() == typeof(List<JObject>))
+                else if (rvwResponse.GetType() == typeof(JArray))
                 {
-                    List<JObject> response = (List<JObject>)rvwResponse;
-                    return (List<JObject>)response;
+                    JArray response = (JArray)rvwResponse;
+                    return (JArray)response;
                 }
                 return null;
             }        
@@ -94,13 +94,14 @@ namespace ActionableTest.Services
             {
                 using (HttpResponseMessage response = await _httpClient.PutAsync(endpoint, data, new JsonMediaTypeFormatter()))
                 {
+                    HttpResponseMessageExtensions.EnsureSuccessStatusCode(response);
                     string apiResponse = "";
                     if (response.Content.ReadAsStringAsync().Result != "")
                     {
                         apiResponse = response.Content.ReadAsStringAsync().Result;
                         if(endpoint.ToLower() == "coreapiops/v1/adaptivecardtaskcompletion/employees/tskcomplete")
                         {
-                            if (apiResponse.StartsWith("["))
+                            if (apiResponse.StartsWith("[") && JArray.Parse(apiResponse).Count == 1)
                             {
                                 apiResponse = apiResponse.Substring(1);
                                 apiResponse = apiResponse.Substring(0, apiResponse.Length - 1);
@@ -118,13 +119,14 @@ namespace ActionableTest.Services
             {
                 using (HttpResponseMessage response = await _httpClient.PostAsync(endpoint, data, new JsonMediaTypeFormatter()))
                 {
+                    HttpResponseMessageExtensions.EnsureSuccessStatusCode(response);
                     string apiResponse = "";
                     if (response.Content.ReadAsStringAsync().Result != "")
                     {
                         apiResponse = response.Content.ReadAsStringAsync().Result;
                         if (endpoint.ToLower() == "coreapiops/v1/timesheetbooking/employees/clockin" || endpoint.ToLower() == "coreapiops/v1/timesheetbooking/employees/clockout/" || endpoint.ToLower() == "coreapiops/v1/timesheetbooking/employees/manual")
                         {
-                            if (apiResponse.StartsWith("["))
+                            if (apiResponse.StartsWith("[") && JArray.Parse(apiResponse).Count == 1)
                             {
                                 apiResponse = apiResponse.Substring(1);
                                 apiResponse = apiResponse.Substring(0, apiResponse.Length - 1);
