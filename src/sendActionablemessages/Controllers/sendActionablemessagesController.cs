@@ -329,7 +329,7 @@ namespace sendActionablemessages.Controllers
                     {
                         if (request.additionalInfo == null || request.additionalInfo.ToString()=="")
                         {
-
+                            errorMsg = "No invoice number given Inside expense invoice";
                         }
                         else
                         {
@@ -356,7 +356,7 @@ namespace sendActionablemessages.Controllers
                     {
                         if (request.additionalInfo == null || request.additionalInfo.ToString()=="")
                         {
-
+                            errorMsg = "No invoice number given Inside Order based invoice";
                         }
                         else
                         {
