@@ -22,10 +22,10 @@ namespace ActionableTest.Controllers
     public class ActionableServiceController : ControllerBase
     {
         private const string BearerTokenType = "bearer";
-        private readonly Microsoft.Extensions.Logging.ILogger<ActionableServiceController> _logger;
+        private readonly ILogger<ActionableServiceController> _logger;
         private readonly ConfigurationModel _appSettings;
 
-        public ActionableServiceController(IOptionsMonitor<ConfigurationModel> config, Microsoft.Extensions.Logging.ILogger<ActionableServiceController> logger)
+        public ActionableServiceController(IOptionsMonitor<ConfigurationModel> config, ILogger<ActionableServiceController> logger)
         {
             _appSettings = config.CurrentValue;
             _logger = logger;
@@ -38,7 +38,7 @@ namespace ActionableTest.Controllers
             Response res = new Response(null, requestBody.MessageId, requestBody.CallbackEndpoint);
             try
             {
-                var authorization = ActionableTest.Utilities.HttpRequestMessageExtensions.GetFirstHeaderValueOrDefault<string>(Request, "Authorization").Split(" ");
+                var authorization = Request.GetFirstHeaderValueOrDefault<string>("Authorization").Split(" ");
                 _logger.LogDebug("Request received in for processing with auth " + authorization[0]);
 
                 if (!(Request.Headers["Authorization"].ToString() != null && string.Equals(authorization[0], BearerTokenType, StringComparison.OrdinalIgnoreCase)) || string.IsNullOrEmpty(authorization[1]))
@@ -84,13 +84,11 @@ namespace ActionableTest.Controllers
 
                 dynamic response = await rvw.bindRvw(requestBody);
 
-                var responseData = ExtractAPIElement<JToken>(response, "data") ?? null;
+                var responseData = ExtractAPIElement<JToken>(response, "data");
 
                 if (responseData == null && requestBody.CallbackEndpoint.ToLower() != "coreapiops/v1/invoice/combovalues")
                 {
-                    responseData = ExtractAPIElement<JToken>(response, "description") ?? ($"Submitted Successfully.");
-
-                    var responseMessage = ExtractAPIElement<JToken>(responseData ?? response, "TransactionMessage") ?? ($"Submitted Successfully.");
+                    responseData = ExtractAPIElement<JToken>(response, "description") ?? "Submitted Successfully.";
 
                     res.data.Add(new JObject()
                     {
@@ -106,9 +104,7 @@ namespace ActionableTest.Controllers
                     || requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/customerrequest/repairac/"
                     || requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/customerrequest/sales")
                 {
-                    object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
-
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"Request has been registered sucessfully.Request# will be communicated shortly");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? "Request has been registered sucessfully.Request# will be communicated shortly";
 
                     res.data.Add(new JObject()
                     {
@@ -123,9 +119,7 @@ namespace ActionableTest.Controllers
                 else if (requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/expense_invoice/edit" ||
                     requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/expense_invoice/authorize")
                 {
-                    object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
-
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"Expense Invoice data saved successfully.");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? "Expense Invoice data saved successfully.";
 
                     res.data.Add(new JObject()
                     {
@@ -139,9 +133,7 @@ namespace ActionableTest.Controllers
                 }
                 else if (requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/order_invoice/edit")
                 {
-                    object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
-
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"Order Based Invoice data authorized successfully.");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? "Order Based Invoice data authorized successfully.";
 
                     res.data.Add(new JObject()
                     {
@@ -155,9 +147,7 @@ namespace ActionableTest.Controllers
                 }
                 else if (requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/invoice/return")
                 {
-                    object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
-
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"Invoice Returned successfully");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? "Invoice Returned successfully";
 
                     res.data.Add(new JObject()
                     {
@@ -171,9 +161,7 @@ namespace ActionableTest.Controllers
                 }
                 else if (requestBody.CallbackEndpoint.ToLower() == "coreapiops/v1/invoice/combovalues")
                 {
-                    object transactionNo = ExtractAPIElementcus<JToken>(responseData ?? response, "requestNo") ?? null;
-
-                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? ($"You will receive another card with requested data!");
+                    var responseMessage = ExtractAPIElementcus<JToken>(responseData ?? response, "Message") ?? "You will receive another card with requested data!";
 
                     res.data.Add(new JObject()
                     {
@@ -187,7 +175,7 @@ namespace ActionableTest.Controllers
                 }
                 else
                 {
-                    var responseMessage = ExtractAPIElement<JToken>(responseData ?? response, "TransactionMessage") ?? ($"Submitted Successfully.");
+                    var responseMessage = ExtractAPIElement<JToken>(responseData ?? response, "TransactionMessage") ?? "Submitted Successfully.";
 
                     res.data.Add(new JObject()
                     {
@@ -224,7 +212,7 @@ namespace ActionableTest.Controllers
                 {
                     var responsePayload = JsonConvert.DeserializeObject<dynamic>(hex.Message);
 
-                    responseMessage = (string)(ExtractAPIElement<JToken>(responsePayload, "description"));
+                    responseMessage = (string)ExtractAPIElement<JToken>(responsePayload, "description");
 
                     Error error = new Error()
                     {
@@ -281,8 +269,8 @@ namespace ActionableTest.Controllers
 
             if (processData.GetType() == typeof(JArray))
             {
-                JArray processData1 = (JArray)processData;
-                JToken item = processData1.First?[key];
+                JArray dataArray = (JArray)processData;
+                JToken item = dataArray.First?[key];
                 return item != null ? item.Value<T>() : default(T);
             }
             else

@@ -51,18 +51,17 @@ namespace ActionableTest.Services
                 object rvwResponse = await consumeEndpoint<Object>(request["CallbackEndpoint"].ToString(), messageUniqueId, payload, authToken);
                 if (rvwResponse.GetType() == typeof(JObject))
                 {
-                    return (JObject)rvwResponse;
+                    return rvwResponse;
                 }
                 else if (rvwResponse.GetType() == typeof(JArray))
                 {
-                    JArray response = (JArray)rvwResponse;
-                    return (JArray)response;
+                    return rvwResponse;
                 }
                 return null;
             }        
             catch (Exception ex)
             {
-                _logger.Error("Error occured in processing RVW Binder " + ex.Message.ToString());
+                _logger.Error("Error occured in processing RVW Binder " + ex.Message);
                 throw ;
             }
         }
@@ -79,8 +78,8 @@ namespace ActionableTest.Services
 
         private async Task<T> consumeEndpoint<T>(string endpoint, string[] messageUniqueId, object data, TokenData token = null)
         {
-            _httpClient.BaseAddress = new Uri(_rvwSettings.BaseAddress.ToString());
-            _httpClient.Timeout = TimeSpan.FromMilliseconds(-1);
+            _httpClient.BaseAddress = new Uri(_rvwSettings.BaseAddress);
+            _httpClient.Timeout = TimeSpan.FromMilliseconds(System.Threading.Timeout.Infinite);
             _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             if (token != null)
             {             
@@ -112,7 +111,7 @@ namespace ActionableTest.Services
                     {
                         apiResponse = "{\"response\":\"sucess\"}";
                     }
-                    return (T)JsonConvert.DeserializeObject<T>(apiResponse);
+                    return JsonConvert.DeserializeObject<T>(apiResponse);
                 }
             }
             else
@@ -137,7 +136,7 @@ namespace ActionableTest.Services
                     {
                         apiResponse = "{\"response\":\"sucess\"}";
                     }
-                    return (T)JsonConvert.DeserializeObject<T>(apiResponse);
+                    return JsonConvert.DeserializeObject<T>(apiResponse);
                 }
             }
         }

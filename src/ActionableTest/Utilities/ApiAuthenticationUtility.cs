@@ -30,11 +30,10 @@ namespace ActionableTest.Utilities
         {
             if (!string.IsNullOrEmpty(_rvwSettings.TokenEndpoint))
             {
-                _logger.Information($"Token Enabled trying to get...");
-                TokenData token = new TokenData();
+                _logger.Information("Token Enabled trying to get...");
                 
-                _httpClient.BaseAddress = new Uri(_rvwSettings.BaseAddress.ToString());
-                _httpClient.Timeout = TimeSpan.FromMilliseconds(-1);
+                _httpClient.BaseAddress = new Uri(_rvwSettings.BaseAddress);
+                _httpClient.Timeout = TimeSpan.FromMilliseconds(System.Threading.Timeout.Infinite);
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
                 List<KeyValuePair<string, string>> nvc = new List<KeyValuePair<string, string>>();
                 nvc.Add(new KeyValuePair<string, string>("grant_type", _rvwSettings.Grant_type));
