@@ -63,7 +63,7 @@ namespace sendActionablemessages.Controllers
 
             string errorMsg = "";
             string from_address = request.mailId;
-            string MailBody = request.mailSubject;
+            string MailSubject = request.mailSubject;
             string RequestId = request.guid;
             string bearerToken = authorization.Length > 1 ? authorization[1] : null;
             
@@ -120,12 +120,12 @@ namespace sendActionablemessages.Controllers
             }
             additionalFunctions.CreateLogFiles(additionalInfo.logfilePath, "MsGraph Access Token Generated");
 
-            string MailOriginalSub = MailBody;
-            MailBody = MailBody.ToLower();
+            string MailOriginalSub = MailSubject;
+            MailSubject = MailSubject.ToLower();
 
             // Mail subject authorization
 
-            string MailsubjectAuth = additionalFunctions.GetMailsubjectAuth(MailBody, connectionString);
+            string MailsubjectAuth = additionalFunctions.GetMailsubjectAuth(MailSubject, connectionString);
             JArray MailsubjectAuthArr = JArray.Parse(MailsubjectAuth);
             MailsubjectAuth = MailsubjectAuthArr[0].ToString();
             JObject MailsubjectAuthObj = JObject.Parse(MailsubjectAuth);
@@ -134,7 +134,7 @@ namespace sendActionablemessages.Controllers
             {
                 additionalFunctions.CreateLogFiles(additionalInfo.logfilePath, "Mail  Subject Authentication Completed for the request id " + RequestId);
 
-                string mailCrdname = additionalFunctions.getCardname(MailBody, connectionString);
+                string mailCrdname = additionalFunctions.getCardname(MailSubject, connectionString);
                 JArray mailCrdnameArr = JArray.Parse(mailCrdname);
                 mailCrdname = mailCrdnameArr[0].ToString();
                 JObject mailCrdnameObj = JObject.Parse(mailCrdname);
@@ -167,7 +167,7 @@ namespace sendActionablemessages.Controllers
                             if (employee_Username != null)
                             {
                                 // Component Assignment Authorization
-                                string ComponentAuth = additionalFunctions.GetComponentAuth(MailBody, employee_Username, header.ouid, connectionString);
+                                string ComponentAuth = additionalFunctions.GetComponentAuth(MailSubject, employee_Username, header.ouid, connectionString);
                                 JArray ComponentAuthArr = JArray.Parse(ComponentAuth);
                                 ComponentAuth = ComponentAuthArr[0].ToString();
                                 JObject ComponentAuthObj = JObject.Parse(ComponentAuth);
@@ -175,7 +175,7 @@ namespace sendActionablemessages.Controllers
 
                                 if (ComponentAuth == "true")
                                 {
-                                    await additionalFunctions.GetTimesheetCardjsonAsync(Employee_No, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, RequestId, additionalInfo.upeEnabled, additionalInfo.apiEnabled, APIAccessToken.access_token, _appSettings.Rvw.BaseAddress);
+                                    await additionalFunctions.GetTimesheetCardjsonAsync(Employee_No, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, RequestId, additionalInfo.upeEnabled, additionalInfo.apiEnabled, APIAccessToken.access_token, _appSettings.Rvw.BaseAddress);
                                 }
                                 else
                                 {
@@ -218,7 +218,7 @@ namespace sendActionablemessages.Controllers
                             if (Customer_Username != null)
                             {
                                 // Component Assignment Authorization
-                                string ComponentAuth = additionalFunctions.GetComponentAuth(MailBody, Customer_Username, header.ouid, connectionString);
+                                string ComponentAuth = additionalFunctions.GetComponentAuth(MailSubject, Customer_Username, header.ouid, connectionString);
                                 JArray ComponentAuthArr = JArray.Parse(ComponentAuth);
                                 ComponentAuth = ComponentAuthArr[0].ToString();
                                 JObject ComponentAuthObj = JObject.Parse(ComponentAuth);
@@ -226,7 +226,7 @@ namespace sendActionablemessages.Controllers
 
                                 if (ComponentAuth == "true")
                                 {
-                                    await additionalFunctions.GetCustomerReqjsonAsync(CustomerId, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId);
+                                    await additionalFunctions.GetCustomerReqjsonAsync(CustomerId, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId);
                                 }
                                 else
                                 {
@@ -250,7 +250,7 @@ namespace sendActionablemessages.Controllers
                     {
                         additionalFunctions.CreateLogFiles(additionalInfo.logfilePath, "Create Part Adaptive card initiated for the request id " + RequestId);
 
-                        string partAuthDet = additionalFunctions.getPartAuthdetails(from_address, MailBody, header.ouid, connectionString);
+                        string partAuthDet = additionalFunctions.getPartAuthdetails(from_address, MailSubject, header.ouid, connectionString);
                         JArray partAuthDetArr = JArray.Parse(partAuthDet);
                         partAuthDet = partAuthDetArr[0].ToString();
                         JObject partAuthDetObj = JObject.Parse(partAuthDet);
@@ -259,7 +259,7 @@ namespace sendActionablemessages.Controllers
                         if (partAuthDet == "true")
                         {
 
-                            await additionalFunctions.getPartcreatejsonAsync(from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId);
+                            await additionalFunctions.getPartcreatejsonAsync(from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId);
                         }
                         else
                         {
@@ -297,7 +297,7 @@ namespace sendActionablemessages.Controllers
                             if (employee_Username != null)
                             {
                                 // Component Assignment Authorization
-                                string ComponentAuth = additionalFunctions.GetComponentAuth(MailBody, employee_Username, header.ouid, connectionString);
+                                string ComponentAuth = additionalFunctions.GetComponentAuth(MailSubject, employee_Username, header.ouid, connectionString);
                                 JArray ComponentAuthArr = JArray.Parse(ComponentAuth);
                                 ComponentAuth = ComponentAuthArr[0].ToString();
                                 JObject ComponentAuthObj = JObject.Parse(ComponentAuth);
@@ -305,7 +305,7 @@ namespace sendActionablemessages.Controllers
 
                                 if (ComponentAuth == "true")
                                 {
-                                    await additionalFunctions.GetTimesheetAuthjsonAsync(Employee_No, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, RequestId, additionalInfo.upeEnabled, APIAccessToken.access_token, _rvwSettings.BaseAddress);
+                                    await additionalFunctions.GetTimesheetAuthjsonAsync(Employee_No, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, RequestId, additionalInfo.upeEnabled, APIAccessToken.access_token, _rvwSettings.BaseAddress);
                                 }
                                 else
                                 {
@@ -342,7 +342,7 @@ namespace sendActionablemessages.Controllers
                             string subanalysiscode = (string)invoiceNoObj.SelectToken("subanalysiscode");
                             additionalFunctions.CreateLogFiles(additionalInfo.logfilePath, "Invoice No derived");
 
-                            await additionalFunctions.getExpenseinvoiceAsync(invoiceNo, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress, usageid, costcenter, analysiscode, subanalysiscode);
+                            await additionalFunctions.getExpenseinvoiceAsync(invoiceNo, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress, usageid, costcenter, analysiscode, subanalysiscode);
                         }
                     }
                     catch (Exception e)
@@ -364,7 +364,7 @@ namespace sendActionablemessages.Controllers
                             JObject invoiceNoObj = JObject.Parse(request.additionalInfo.ToString());
                             string invoiceNo =(string) invoiceNoObj.SelectToken("invoiceno");
 
-                            await additionalFunctions.getorderbasedinvoiceAsync(invoiceNo, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress);
+                            await additionalFunctions.getorderbasedinvoiceAsync(invoiceNo, from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress);
                         }
                     }
                     catch (Exception e)
@@ -380,7 +380,7 @@ namespace sendActionablemessages.Controllers
                     {
                         additionalFunctions.CreateLogFiles(additionalInfo.logfilePath, "Material request  Adaptive card initiated for the request id " + RequestId);
 
-                        string mrCreationauth =  additionalFunctions.getPartAuthdetails(from_address, MailBody, header.ouid, connectionString);
+                        string mrCreationauth =  additionalFunctions.getPartAuthdetails(from_address, MailSubject, header.ouid, connectionString);
                         JArray mrCreationauthArr = JArray.Parse(mrCreationauth);
                         mrCreationauth = mrCreationauthArr[0].ToString();
                         JObject mrCreationauthObj = JObject.Parse(mrCreationauth);
@@ -392,7 +392,7 @@ namespace sendActionablemessages.Controllers
                             {
 
                                 additionalFunctions.CreateLogFiles(additionalInfo.logfilePath, "MR create First Adaptive card initiated");
-                                await additionalFunctions.getMrcreationcardAsyc(from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress);
+                                await additionalFunctions.getMrcreationcardAsyc(from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress);
                             }
                             else
                             {
@@ -400,7 +400,7 @@ namespace sendActionablemessages.Controllers
                                 JObject invoiceNoObj = JObject.Parse(request.additionalInfo.ToString());
                                 string mrGuid =(string) invoiceNoObj.SelectToken("guid");
                                 string matRquestNo = (string)invoiceNoObj.SelectToken("MatReq");
-                                await additionalFunctions.getPartRequest(from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailBody, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress, mrGuid, matRquestNo);
+                                await additionalFunctions.getPartRequest(from_address, header.ouid, connectionString, _rvwSettings.apiurl, header.langid, header.role, MailSubject, AccessToken.access_token, additionalInfo.filePath, oamConnector.OriginatorId, APIAccessToken.access_token, _rvwSettings.BaseAddress, mrGuid, matRquestNo);
                             }
                         }
                         else

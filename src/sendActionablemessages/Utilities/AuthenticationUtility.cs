@@ -42,9 +42,7 @@ namespace sendActionablemessages.Utilities
         {
             if (!string.IsNullOrEmpty(_rvwSettings.TokenEndpoint))
             {
-                TokenData token = new TokenData();
-
-                _httpClient.BaseAddress = new Uri(_rvwSettings.BaseAddress.ToString());
+                _httpClient.BaseAddress = new Uri(_rvwSettings.BaseAddress);
                 _httpClient.Timeout = TimeSpan.FromMilliseconds(System.Threading.Timeout.Infinite);
                 // defining header for http client to contain required media accepct header item
                 _httpClient.DefaultRequestHeaders
