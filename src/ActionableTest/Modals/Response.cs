@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace ActionableTest.Modals
 {
     public class Response
@@ -14,8 +16,8 @@ namespace ActionableTest.Modals
         public string EmailId { get; set; }
         public string MessageUniqueId { get; set; }
         public string CallbackEndpoint { get; set; }
-        public System.Collections.Generic.List<object> data { get; set; } = new System.Collections.Generic.List<object>();
-        public System.Collections.Generic.List<Error> error { get; set; } = new System.Collections.Generic.List<Error>();
+        public List<object> data { get; set; } = new List<object>();
+        public List<Error> error { get; set; } = new List<Error>();
     }
     public class Error
     {
