@@ -49,11 +49,7 @@ namespace ActionableTest.Services
             {             
                 TokenData authToken = await auth.getToken();      
                 object rvwResponse = await consumeEndpoint<Object>(request["CallbackEndpoint"].ToString(), messageUniqueId, payload, authToken);
-                if (rvwResponse.GetType() == typeof(JObject))
-                {
-                    return rvwResponse;
-                }
-                else if (rvwResponse.GetType() == typeof(JArray))
+                if (rvwResponse.GetType() == typeof(JObject) || rvwResponse.GetType() == typeof(JArray))
                 {
                     return rvwResponse;
                 }
